@@ -16,7 +16,7 @@ namespace SoundLibrary
         public event OnAirHandler onAirEvent;
         public event OnProgressCalibrateHandler onProgressCalibrate;
 
-        private WaveIn waveIn;
+        private WasapiCapture waveIn;
         private MMDevice device;
         private MMDeviceCollection devices;
 
@@ -118,7 +118,7 @@ namespace SoundLibrary
                 this.sensibilityCalibrate.Add(i, 20);
             }
 
-            this.waveIn = new WaveIn();
+            this.waveIn = new WasapiCapture(device);
             this.waveIn.DataAvailable += new EventHandler<WaveInEventArgs>(waveIn_DataAvailable);
             if (this.waveIn != null) this.waveIn.StartRecording();
         }
@@ -126,8 +126,9 @@ namespace SoundLibrary
         /// <summary>
         /// stop all event.
         /// </summary>
-        private void stop()
+        public void stop()
         {
+            if (this.tCalibrate != null) this.stopTimerCalibrate();
             if (this.waveIn != null)
             {
                 this.waveIn.DataAvailable -= new EventHandler<WaveInEventArgs>(waveIn_DataAvailable);
@@ -143,6 +144,7 @@ namespace SoundLibrary
         {
             if (this.device != null)
             {
+                if (this.tCalibrate != null) this.stopTimerCalibrate();
                 this.bufferVolCalibrate = new Dictionary<int, List<int>>();
                 for (int i = 0; i < this.getNumChannels(device); i++)
                 {

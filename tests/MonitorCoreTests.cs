@@ -79,12 +79,14 @@ namespace SoundLibrary.Tests
             Assert.True(next(onAir)[0].state);
 
             monitor.calibrateSensibility();
+            monitor.calibrateSensibility(); // la segunda vuelve a empezar, no suma otro reloj
 
             int[] countdown = Enumerable.Range(0, 21).Select(i => next(progress)).ToArray();
             Assert.Equal(3, countdown.First());
             Assert.Equal(0, countdown.Last());
             Assert.False(nextAfter(onAir)[0].state);
             for (int i = 0; i < 10; i++) Assert.False(next(onAir)[0].state);
+            Assert.False(progress.TryTake(out _));
         }
 
         [Fact]
@@ -100,11 +102,13 @@ namespace SoundLibrary.Tests
         }
 
         [Fact]
-        public void SecondStartMonitorsTheNewDevice()
+        public void SecondStartMonitorsTheNewDeviceUntilStop()
         {
             MonitorCore monitor = new MonitorCore();
             BlockingCollection<InfoChannel[]> levels = new BlockingCollection<InfoChannel[]>();
+            BlockingCollection<int> progress = new BlockingCollection<int>();
             monitor.volumenEvent += info => levels.Add(info);
+            monitor.onProgressCalibrate += seconds => progress.Add(seconds);
             capture(device("stereo", new[] { 0.5f, 0.1f }), device("mono", new[] { 0.3f }));
             MMDeviceCollection mics = monitor.getDevices();
 
@@ -113,6 +117,12 @@ namespace SoundLibrary.Tests
             monitor.start(mics[1]);
 
             Assert.Equal(new[] { 30 }, nextAfter(levels).Select(c => c.volumen));
+
+            monitor.calibrateSensibility();
+            monitor.stop();
+            System.Threading.Thread.Sleep(200);
+            while (levels.TryTake(out _)) { }
+            Assert.False(levels.TryTake(out _, 500) || progress.TryTake(out _));
         }
     }
 }

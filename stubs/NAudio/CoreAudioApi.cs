@@ -1,5 +1,6 @@
 // Stand-in for Windows audio (Core Audio) where there is none: each WAV file that
-// CAPTURE_DEVICES names is an active capture device, playing in a loop.
+// CAPTURE_DEVICES names is an active capture device, playing in a loop, whose meter
+// reads only while it is recorded.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -72,6 +73,7 @@ namespace NAudio.CoreAudioApi
         private int channels;
         private int sampleRate;
         private DateTime started = DateTime.UtcNow;
+        internal bool recording;
 
         public AudioMeterInformation(float[] samples, int channels, int sampleRate)
         {
@@ -81,12 +83,13 @@ namespace NAudio.CoreAudioApi
         }
 
         /// <summary>
-        /// Pico de cada canal (0 a 1) en los ultimos 100 ms del fichero.
+        /// Pico de cada canal (0 a 1) en los ultimos 100 ms del fichero; 0 si no se graba.
         /// </summary>
         public float[] PeakValues
         {
             get
             {
+                if (!this.recording) return new float[this.channels];
                 long frames = this.samples.Length / this.channels;
                 long now = (long)((DateTime.UtcNow - this.started).TotalSeconds * this.sampleRate);
                 float[] peaks = new float[this.channels];
