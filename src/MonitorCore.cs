@@ -73,9 +73,9 @@ namespace SoundLibrary
         /// <returns></returns>
         private int getVolumen(MMDevice device, int iChannel)
         {
-            int Iprineir = -1;
-            if (device != null && iChannel >= 0) Iprineir = (int)Math.Round(device.AudioMeterInformation.PeakValues[iChannel] * 100);
-            return Iprineir;
+            int iVolumen = -1;
+            if (device != null && iChannel >= 0) iVolumen = (int)Math.Round(device.AudioMeterInformation.PeakValues[iChannel] * 100);
+            return iVolumen;
         }
 
         public int getNumChannels(MMDevice device)
