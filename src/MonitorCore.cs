@@ -21,7 +21,7 @@ namespace SoundLibrary
         private MMDeviceCollection devices;
 
         private System.Timers.Timer tCalibrate;
-        private int iEclipseTimerCalibrate = 0; //contador para la duracion del calibrado
+        private int iElapsedTimerCalibrate = 0; //contador para la duracion del calibrado
         private Dictionary<int, int> sensibilityCalibrate;
         private Dictionary<int, List<int>> bufferVolCalibrate;
 
@@ -164,7 +164,7 @@ namespace SoundLibrary
             this.tCalibrate.Close();
             this.tCalibrate.Dispose();
             this.tCalibrate = null;
-            this.iEclipseTimerCalibrate = 0;
+            this.iElapsedTimerCalibrate = 0;
         }
 
         private void OnTimedEvent(Object source, System.Timers.ElapsedEventArgs e)
@@ -185,9 +185,9 @@ namespace SoundLibrary
 
             }
 
-            this.iEclipseTimerCalibrate++;
-            if (this.onProgressCalibrate != null) this.onProgressCalibrate(((20 - this.iEclipseTimerCalibrate) * 2) / 10);
-            if (this.iEclipseTimerCalibrate > 20)
+            this.iElapsedTimerCalibrate++;
+            if (this.onProgressCalibrate != null) this.onProgressCalibrate(((20 - this.iElapsedTimerCalibrate) * 2) / 10);
+            if (this.iElapsedTimerCalibrate > 20)
             {
                 this.stopTimerCalibrate();
                 for (int i = 0; i < this.getNumChannels(device); i++)
