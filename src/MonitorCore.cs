@@ -34,8 +34,7 @@ namespace SoundLibrary
 
             if (device != null)
             {
-                int iNumChannels = 0;
-                iNumChannels = getNumChannels(this.device);
+                int iNumChannels = getNumChannels(this.device);
 
                 InfoChannel[] info = new InfoChannel[iNumChannels];
                 OnAirChannel[] vOnAirChannel = new OnAirChannel[iNumChannels];
@@ -91,8 +90,7 @@ namespace SoundLibrary
             {
                 List<int> vVolumen = new List<int>();
 
-                int iNumChannels = 0;
-                iNumChannels = this.getNumChannels(this.device);
+                int iNumChannels = this.getNumChannels(this.device);
                 
 
                 for (int i = 0; i < iNumChannels; i++)
